@@ -25,7 +25,7 @@ public partial class Landing : System.Web.UI.Page
     {
         string resultsHtml = @"<!DOCTYPE html><html xmlns=""http://www.w3.org/1999/xhtml""><head><title>Social Image-anator - Results</title>";
 
-        resultsHtml += @"<link rel=""stylesheet"" href=""css/social-image-anator.css"" media=""all"" /></head><body>";
+        resultsHtml += @"<link rel=""stylesheet"" href=""../css/social-image-anator.css"" media=""all"" /></head><body>";
 
         if (Comments.Text != string.Empty)
         {
@@ -164,7 +164,7 @@ public partial class Landing : System.Web.UI.Page
                         int size = Convert.ToInt32(Math.Pow(2, exponent));
                         try
                         { // thumbnail
-                            string thumbnailFileName = SelectFileToUpload.FileName + size.ToString("00000.##") + "." + originalFilePath.Extension;
+                            string thumbnailFileName = file.Name + size.ToString("00000.##") + "." + file.Extension;
                             FileInfo outputFile = new FileInfo(Path.Combine(targetDir.FullName, thumbnailFileName));
                             System.Drawing.Bitmap grayThumbnail = BitmapTasks.ToSize(size, true, original);
                             grayThumbnail.Save(outputFile.FullName);
@@ -172,7 +172,7 @@ public partial class Landing : System.Web.UI.Page
 
                             if (CreateGrayscale.Checked)
                             {
-                                string fileGrayName = SelectFileToUpload.FileName + size.ToString("00000.##") + "_gray." + originalFilePath.Extension;
+                                string fileGrayName = file.Name + size.ToString("00000.##") + "_gray." + file.Extension;
                                 outputFile = new FileInfo(Path.Combine(targetDir.FullName, fileGrayName));
                                 System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(grayThumbnail);
                                 grayscaleVersion.Save(outputFile.FullName);
