@@ -8,17 +8,12 @@ namespace SocialImages
         /// <summary>A new bitmap whose longer side is size; the other keeps the source's proportions when asked, else it is size too.</summary>
         public static Bitmap ToSize(int size, bool keepAspectRatio, Bitmap source)
         {
-            int width = size;
-            int height = size;
-            if (keepAspectRatio && source.Width > source.Height)
+            if (!keepAspectRatio)
             {
-                height = Math.Max(1, (int)Math.Round((double)size * source.Height / source.Width));
+                return new Bitmap(source, size, size);
             }
-            else if (keepAspectRatio && source.Height > source.Width)
-            {
-                width = Math.Max(1, (int)Math.Round((double)size * source.Width / source.Height));
-            }
-            return new Bitmap(source, width, height);
+            double scale = (double)size / Math.Max(source.Width, source.Height);
+            return new Bitmap(source, Math.Max(1, (int)Math.Round(source.Width * scale)), Math.Max(1, (int)Math.Round(source.Height * scale)));
         }
 
         public static Bitmap ToGrayscaleSafe(Bitmap source)
