@@ -127,6 +127,7 @@ public partial class Landing : System.Web.UI.Page
                 try
                 {
                     originalFilePath = new FileInfo(Path.Combine(targetDir.FullName, requestedUri.Segments[requestedUri.Segments.Length - 1]));
+                    UploadTasks.EnsurePublicHttpUrl(requestedUri);
                     client.DownloadFile(requestedUri.ToString(), originalFilePath.FullName);
                 }
                 catch (Exception)
@@ -140,7 +141,7 @@ public partial class Landing : System.Web.UI.Page
         if (success && originalFilePath != null)
         {
             List<FileInfo> possibleImages = new List<FileInfo>();
-            if (SelectFileToUpload.PostedFile.FileName.EndsWith(".zip"))
+            if (FileOrUrlFile.Checked && SelectFileToUpload.PostedFile.FileName.EndsWith(".zip"))
             {
                 DirectoryInfo subFolder = new DirectoryInfo(Path.Combine(targetDir.FullName, SelectFileToUpload.FileName.Replace(".zip", "")));
                 if (UploadTasks.EnsureTargetDirectoryExists(subFolder) == subFolder.FullName)
@@ -164,23 +165,24 @@ public partial class Landing : System.Web.UI.Page
                         int size = Convert.ToInt32(Math.Pow(2, exponent));
                         try
                         { // thumbnail
-                            string thumbnailFileName = file.Name + size.ToString("00000.##") + "." + file.Extension;
+                            string thumbnailFileName = file.FullName.Substring(targetDir.FullName.Length + 1) + size.ToString("00000.##") + file.Extension;
                             FileInfo outputFile = new FileInfo(Path.Combine(targetDir.FullName, thumbnailFileName));
-                            System.Drawing.Bitmap grayThumbnail = BitmapTasks.ToSize(size, true, original);
-                            grayThumbnail.Save(outputFile.FullName);
-                            createdFiles.Add(new KeyValuePair<string, string>(nonce, thumbnailFileName));
-
-                            if (CreateGrayscale.Checked)
+                            using (System.Drawing.Bitmap grayThumbnail = BitmapTasks.ToSize(size, true, original))
                             {
-                                string fileGrayName = file.Name + size.ToString("00000.##") + "_gray." + file.Extension;
-                                outputFile = new FileInfo(Path.Combine(targetDir.FullName, fileGrayName));
-                                System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(grayThumbnail);
-                                grayscaleVersion.Save(outputFile.FullName);
-                                createdFiles.Add(new KeyValuePair<string, string>(nonce, fileGrayName));
-                                grayscaleVersion.Dispose();
-                            }
+                                grayThumbnail.Save(outputFile.FullName);
+                                createdFiles.Add(new KeyValuePair<string, string>(nonce, thumbnailFileName));
 
-                            grayThumbnail.Dispose();
+                                if (CreateGrayscale.Checked)
+                                {
+                                    string fileGrayName = file.FullName.Substring(targetDir.FullName.Length + 1) + size.ToString("00000.##") + "_gray" + file.Extension;
+                                    outputFile = new FileInfo(Path.Combine(targetDir.FullName, fileGrayName));
+                                    using (System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(grayThumbnail))
+                                    {
+                                        grayscaleVersion.Save(outputFile.FullName);
+                                        createdFiles.Add(new KeyValuePair<string, string>(nonce, fileGrayName));
+                                    }
+                                }
+                            }
                         }
                         catch (Exception ex)
                         {

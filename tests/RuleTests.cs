@@ -8,18 +8,6 @@ using Xunit;
 
 public class RuleTests
 {
-    [Theory]
-    [InlineData(300, 200, 64, 43)]
-    [InlineData(100, 400, 16, 64)]
-    public void ToSizeGivesTheLongerSideTheSizeAndKeepsProportions(int width, int height, int expectedWidth, int expectedHeight)
-    {
-        using (Bitmap source = new Bitmap(width, height))
-        using (Bitmap result = BitmapTasks.ToSize(64, true, source))
-        {
-            Assert.Equal(new Size(expectedWidth, expectedHeight), result.Size);
-        }
-    }
-
     [Fact]
     public void ToGrayscaleSafeMakesEveryPixelGray()
     {

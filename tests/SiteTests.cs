@@ -5,7 +5,11 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -159,11 +163,21 @@ public class SiteTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void UrlOfAnImageGivesItsVariants()
+    public void UrlOfAPublicImageGivesItsVariants()
     {
-        string served = Links(Post("source.png", Png(200, 100)), "")[2];
-        string status = Post("", new byte[0], url: client.BaseAddress + served);
-        AssertVariants(Links(status, ""), Path.GetFileName(served), 200, 100, false);
+        IPAddress address = NetworkInterface.GetAllNetworkInterfaces().SelectMany(card => card.GetIPProperties().UnicastAddresses).Select(unicast => unicast.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        using (HttpListener listener = new HttpListener())
+        {
+            listener.Prefixes.Add("http://" + address + ":8092/");
+            listener.Start();
+            listener.GetContextAsync().ContinueWith(request => request.Result.Response.Close(Png(200, 100), false));
+            AssertVariants(Links(Post("chosen.zip", new byte[0], url: listener.Prefixes.First() + "source.png"), ""), "source.png", 200, 100, false);
+        }
+        foreach (string url in new[] { client.BaseAddress + "Landing.aspx", "file:///etc/hosts" })
+        {
+            Assert.Equal("There was a problem accessing the requested URL. Please try again.", Post("", new byte[0], url: url));
+        }
     }
 
     [Fact]
@@ -172,7 +186,7 @@ public class SiteTests : IClassFixture<Site>
         MemoryStream zip = new MemoryStream();
         using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
         {
-            foreach (KeyValuePair<string, byte[]> image in new Dictionary<string, byte[]> { { "a.png", Png(300, 200) }, { "b.png", Png(100, 400) } })
+            foreach (KeyValuePair<string, byte[]> image in new Dictionary<string, byte[]> { { "a.png", Png(300, 200) }, { "more/a.png", Png(100, 400) } })
             {
                 using (Stream entry = archive.CreateEntry(image.Key).Open())
                 {
@@ -182,8 +196,8 @@ public class SiteTests : IClassFixture<Site>
         }
         List<string> links = Links(Post("pics.zip", zip.ToArray(), grayscale: true), "");
         Assert.Equal(24, new HashSet<string>(links).Count);
-        AssertVariants(links, "a.png", 300, 200, true);
-        AssertVariants(links, "b.png", 100, 400, true);
+        AssertVariants(links, "pics/a.png", 300, 200, true);
+        AssertVariants(links, "more/a.png", 100, 400, true);
     }
 
     [Fact]

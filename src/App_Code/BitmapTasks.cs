@@ -5,7 +5,6 @@ namespace SocialImages
 {
     public static class BitmapTasks
     {
-        /// <summary>A new bitmap whose longer side is size; the other keeps the source's proportions when asked, else it is size too.</summary>
         public static Bitmap ToSize(int size, bool keepAspectRatio, Bitmap source)
         {
             if (!keepAspectRatio)
