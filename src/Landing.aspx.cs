@@ -156,6 +156,7 @@ public partial class Landing : System.Web.UI.Page
 
             foreach (FileInfo file in possibleImages)
             {
+                string nameInUpload = file.FullName.Substring(targetDir.FullName.Length + 1);
                 try
                 {
                     System.Drawing.Bitmap original = new System.Drawing.Bitmap(file.FullName);
@@ -165,7 +166,7 @@ public partial class Landing : System.Web.UI.Page
                         int size = Convert.ToInt32(Math.Pow(2, exponent));
                         try
                         { // thumbnail
-                            string thumbnailFileName = file.FullName.Substring(targetDir.FullName.Length + 1) + size.ToString("00000.##") + file.Extension;
+                            string thumbnailFileName = nameInUpload + size.ToString("00000.##") + file.Extension;
                             FileInfo outputFile = new FileInfo(Path.Combine(targetDir.FullName, thumbnailFileName));
                             using (System.Drawing.Bitmap grayThumbnail = BitmapTasks.ToSize(size, true, original))
                             {
@@ -174,7 +175,7 @@ public partial class Landing : System.Web.UI.Page
 
                                 if (CreateGrayscale.Checked)
                                 {
-                                    string fileGrayName = file.FullName.Substring(targetDir.FullName.Length + 1) + size.ToString("00000.##") + "_gray" + file.Extension;
+                                    string fileGrayName = nameInUpload + size.ToString("00000.##") + "_gray" + file.Extension;
                                     outputFile = new FileInfo(Path.Combine(targetDir.FullName, fileGrayName));
                                     using (System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(grayThumbnail))
                                     {
