@@ -54,7 +54,7 @@ public partial class Landing : System.Web.UI.Page
         }
 
         int maxSizeInBytes = 1024 * 1024 * 4;
-        string username = "";
+        string message = "";
         List<KeyValuePair<string, string>> createdFiles = new List<KeyValuePair<string, string>>();
         string nonce = UploadTasks.GenerateNonce(16);
 
@@ -62,7 +62,7 @@ public partial class Landing : System.Web.UI.Page
 
         if (UploadTasks.EnsureTargetDirectoryExists(rootPath) != rootPath.FullName)
         {
-            username = "The server isn't ready to process your request. " +
+            message = "The server isn't ready to process your request. " +
                 "Please try again later. Root path is unavailable. " +
                 "Generated error: " + UploadTasks.EnsureTargetDirectoryExists(rootPath);
         }
@@ -74,7 +74,7 @@ public partial class Landing : System.Web.UI.Page
         DirectoryInfo targetDir = new DirectoryInfo(Path.Combine(rootPath.FullName, nonce));
         if (UploadTasks.EnsureTargetDirectoryExists(targetDir) != targetDir.FullName)
         {
-            username = "The server isn't ready to process your request. " +
+            message = "The server isn't ready to process your request. " +
                 "Please try again later. " + targetDir.FullName + " is unavailable. " +
                 "Generated error: " + UploadTasks.EnsureTargetDirectoryExists(targetDir);
         }
@@ -98,14 +98,14 @@ public partial class Landing : System.Web.UI.Page
                     }
                     catch (HttpException)
                     {
-                        username += "Couldn't upload the file [" + HttpUtility.HtmlEncode(SelectFileToUpload.FileName) + "]. " +
+                        message += "Couldn't upload the file [" + HttpUtility.HtmlEncode(SelectFileToUpload.FileName) + "]. " +
                             "There was a problem in transit.<br />";
                         success = false;
                     }
                 }
                 else
                 {
-                    username = "Please choose a file under " + (maxSizeInBytes / 1024 / 1024) +
+                    message = "Please choose a file under " + (maxSizeInBytes / 1024 / 1024) +
                         " MB in size to upload.";
                     success = false;
                 }
@@ -120,7 +120,7 @@ public partial class Landing : System.Web.UI.Page
                 }
                 catch (Exception)
                 {
-                    username = "Please enter a valid URL to process.";
+                    message = "Please enter a valid URL to process.";
                     success = false;
                 }
 
@@ -132,7 +132,7 @@ public partial class Landing : System.Web.UI.Page
                 }
                 catch (Exception)
                 {
-                    username = "There was a problem accessing the requested URL. Please try again.";
+                    message = "There was a problem accessing the requested URL. Please try again.";
                     success = false;
                 }
             }
@@ -187,31 +187,31 @@ public partial class Landing : System.Web.UI.Page
                         }
                         catch (Exception ex)
                         {
-                            username += "Couldn't process the image at size " + size.ToString() + " Threw exception: " + HttpUtility.HtmlEncode(ex.Message) + "<br/>";
+                            message += "Couldn't process the image at size " + size.ToString() + " Threw exception: " + HttpUtility.HtmlEncode(ex.Message) + "<br/>";
                         }
                     }
 
                     original.Dispose();
 
-                    username += "Processed " + createdFiles.Count + " new images<br />";
+                    message += "Processed " + createdFiles.Count + " new images<br />";
                 }
                 catch (Exception e1)
                 {
-                    username += "Couldn't process the image. Threw exception: " + HttpUtility.HtmlEncode(e1.Message) + "<br/>";
+                    message += "Couldn't process the image. Threw exception: " + HttpUtility.HtmlEncode(e1.Message) + "<br/>";
                 }
             }
         }
 
         if (createdFiles.Count > 0)
         {
-            username = "<ul>";
-            username += "<li>Processed " + createdFiles.Count + " variants of the image(s) you uploaded:";
+            message = "<ul>";
+            message += "<li>Processed " + createdFiles.Count + " variants of the image(s) you uploaded:";
             foreach (KeyValuePair<string, string> result in createdFiles)
             {
-                username += "<li><a href=\"images/" + HttpUtility.HtmlAttributeEncode(result.Key + "/" + result.Value) + "\">" + HttpUtility.HtmlEncode(result.Value.ToLower()) + "</a></li>";
+                message += "<li><a href=\"images/" + HttpUtility.HtmlAttributeEncode(result.Key + "/" + result.Value) + "\">" + HttpUtility.HtmlEncode(result.Value.ToLower()) + "</a></li>";
             }
-            username += "</ul>";
-            username += "<p>Results will continue to be available at <a href=\"results/" + nonce + "-results.html\">results/" + nonce + "-results.html</a></p>";
+            message += "</ul>";
+            message += "<p>Results will continue to be available at <a href=\"results/" + nonce + "-results.html\">results/" + nonce + "-results.html</a></p>";
 
             string finalHtml = CreateResultsPage(createdFiles);
 
@@ -233,6 +233,6 @@ public partial class Landing : System.Web.UI.Page
         }
 
         // finalize results
-        Status.Text = username;
+        Status.Text = message;
     }
 }
