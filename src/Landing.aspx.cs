@@ -168,16 +168,16 @@ public partial class Landing : System.Web.UI.Page
                         { // thumbnail
                             string thumbnailFileName = nameInUpload + size.ToString("00000.##") + file.Extension;
                             FileInfo outputFile = new FileInfo(Path.Combine(targetDir.FullName, thumbnailFileName));
-                            using (System.Drawing.Bitmap grayThumbnail = BitmapTasks.ToSize(size, true, original))
+                            using (System.Drawing.Bitmap thumbnail = BitmapTasks.ToSize(size, true, original))
                             {
-                                grayThumbnail.Save(outputFile.FullName);
+                                thumbnail.Save(outputFile.FullName);
                                 createdFiles.Add(new KeyValuePair<string, string>(nonce, thumbnailFileName));
 
                                 if (CreateGrayscale.Checked)
                                 {
                                     string fileGrayName = nameInUpload + size.ToString("00000.##") + "_gray" + file.Extension;
                                     outputFile = new FileInfo(Path.Combine(targetDir.FullName, fileGrayName));
-                                    using (System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(grayThumbnail))
+                                    using (System.Drawing.Bitmap grayscaleVersion = BitmapTasks.ToGrayscaleSafe(thumbnail))
                                     {
                                         grayscaleVersion.Save(outputFile.FullName);
                                         createdFiles.Add(new KeyValuePair<string, string>(nonce, fileGrayName));
