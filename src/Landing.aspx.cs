@@ -86,7 +86,7 @@ public partial class Landing : System.Web.UI.Page
         FileInfo originalFilePath = null;
         if (success)
         {
-            if (FileOrUrlFile.Checked == true)
+            if (FileOrUrlFile.Checked)
             {
                 if (SelectFileToUpload.HasFile && SelectFileToUpload.PostedFile.ContentLength < maxSizeInBytes)
                 {
@@ -116,7 +116,7 @@ public partial class Landing : System.Web.UI.Page
                 Uri requestedUri = null;
                 try
                 {
-                    requestedUri = new Uri(this.UrlToProcess.Text);
+                    requestedUri = new Uri(UrlToProcess.Text);
                 }
                 catch (Exception)
                 {
@@ -187,7 +187,7 @@ public partial class Landing : System.Web.UI.Page
                         }
                         catch (Exception ex)
                         {
-                            message += "Couldn't process the image at size " + size.ToString() + " Threw exception: " + HttpUtility.HtmlEncode(ex.Message) + "<br/>";
+                            message += "Couldn't process the image at size " + size + " Threw exception: " + HttpUtility.HtmlEncode(ex.Message) + "<br/>";
                         }
                     }
 
