@@ -165,7 +165,7 @@ public partial class Landing : System.Web.UI.Page
                     {
                         int size = Convert.ToInt32(Math.Pow(2, exponent));
                         try
-                        { // thumbnail
+                        {
                             string thumbnailFileName = nameInUpload + size.ToString("00000.##") + file.Extension;
                             FileInfo outputFile = new FileInfo(Path.Combine(targetDir.FullName, thumbnailFileName));
                             using (System.Drawing.Bitmap thumbnail = BitmapTasks.ToSize(size, true, original))
@@ -232,7 +232,6 @@ public partial class Landing : System.Web.UI.Page
             Comments.Text = string.Empty;
         }
 
-        // finalize results
         Status.Text = message;
     }
 }
